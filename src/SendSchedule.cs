@@ -115,8 +115,8 @@ public static class NoticeDialog
     public static MessageBoxResult Show(string message, string caption, MessageBoxButton button)
         => Show(null, message, caption, button, MessageBoxImage.None);
 
-    public static MessageBoxResult Show(string message, string caption, MessageBoxButton button, MessageBoxImage image)
-        => Show(null, message, caption, button, image);
+    public static MessageBoxResult Show(string message, string caption, MessageBoxButton button = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None)
+        => Show(null, message, caption, button, icon);
 
     public static MessageBoxResult Show(Window? owner, string message, string caption)
         => Show(owner, message, caption, MessageBoxButton.OK, MessageBoxImage.None);
@@ -364,7 +364,7 @@ public partial class PasswordResetRequestWindow : Window
         MessageText.Visibility = Visibility.Visible;
     }
 
-    private static bool IsEmailAddress(string value)
+    internal static bool IsEmailAddress(string value)
     {
         try
         {

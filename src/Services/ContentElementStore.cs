@@ -103,7 +103,7 @@ public static class ContentElementStore
         }
     }
 
-    public static (int ImageCount, int TextCount) Count(IEnumerable<SendContentElement> elements)
+    public static (int images, int texts) Count(IEnumerable<SendContentElement> elements)
     {
         var list = elements.ToList();
         // Images are counted per file and text per element, including Text elements with blank

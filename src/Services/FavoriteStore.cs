@@ -3,6 +3,12 @@ using System.Text;
 
 namespace Bratetor.Services;
 
+public enum FavoriteKind
+{
+    Image,
+    Text
+}
+
 public sealed class FavoriteItem
 {
     public FavoriteItem(FavoriteKind kind, string title, string path)

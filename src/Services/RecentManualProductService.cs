@@ -1,7 +1,5 @@
 using System.Net.Http;
 using System.Text.Json;
-using Bratetor.Models;
-using Bratetor.ViewModels;
 
 namespace Bratetor.Services;
 
