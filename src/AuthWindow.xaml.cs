@@ -73,9 +73,10 @@ public partial class AuthWindow
 
     private void PasswordBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        if (e.Key == System.Windows.Input.Key.Enter)
+        if (e.Key == System.Windows.Input.Key.Enter && LoginButton.IsEnabled)
         {
-            // Enter reuses the login handler, including its empty-field check.
+            // Enter reuses the login handler, including its empty-field check, and like the
+            // disabled button does nothing while a request runs.
             Login_Click(sender, new RoutedEventArgs());
         }
     }

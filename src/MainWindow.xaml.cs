@@ -527,7 +527,7 @@ public partial class MainWindow
         // part therefore do not stop a status from matching.
         var filtered = _allSchedules.Where(item => _historyFilter switch
         {
-            "예약중" => item.Status.StartsWith("예약됨", StringComparison.Ordinal) || item.Status == "발송 처리 중" || item.Status.StartsWith("일부 완료", StringComparison.Ordinal),
+            "예약중" => item.Status.StartsWith("예약됨", StringComparison.Ordinal) || item.Status.StartsWith("발송 처리 중", StringComparison.Ordinal) || item.Status.StartsWith("일부 완료", StringComparison.Ordinal),
             "발송완료" => item.Status.StartsWith("발송됨", StringComparison.Ordinal),
             "발송실패" => item.Status.StartsWith("발송 실패", StringComparison.Ordinal),
             "미발송" => item.Status.StartsWith("미발송", StringComparison.Ordinal),
@@ -1142,8 +1142,9 @@ public partial class MainWindow
         e.Handled = true;
         if (detail.ShowDialog() != true) return;
         // Saving from the detail window reloads the list and replaces every ScheduleItem. The
-        // saved reservation is therefore found again by folder rather than through the old item.
-        var selected = Schedules.FirstOrDefault(entry => !entry.IsHistory && entry.Folder.Equals(item.Folder, StringComparison.OrdinalIgnoreCase));
+        // saved reservation is therefore found again by the folder it was saved to rather than
+        // through the old item.
+        var selected = Schedules.FirstOrDefault(entry => !entry.IsHistory && entry.Folder.Equals(_editingFolder, StringComparison.OrdinalIgnoreCase));
         if (selected is not null)
         {
             ScheduleGrid.SelectedItem = selected;
@@ -1292,7 +1293,9 @@ public partial class MainWindow
             {
                 var remaining = File.ReadLines(OneTimeScheduleFile, Encoding.UTF8)
                     .Where(line => !line.Contains("| " + folder + " |", StringComparison.OrdinalIgnoreCase));
-                WriteText(OneTimeScheduleFile, string.Join(Environment.NewLine, remaining));
+                // Every kept line ends with a line break, so the next send appended to the file
+                // starts a line of its own.
+                WriteText(OneTimeScheduleFile, string.Concat(remaining.Select(line => line + Environment.NewLine)));
             }
             if (!string.IsNullOrWhiteSpace(folder) && Directory.Exists(folder))
                 Directory.Delete(folder, recursive: true);
@@ -1372,13 +1375,14 @@ public partial class MainWindow
             NoticeDialog.Show("발송 날짜와 시간을 선택하세요.", "입력 확인");
             return;
         }
-        // The editing folder is captured before saving, because the save changes the editor state.
+        // Whether an edit was under way is captured before saving, because the save changes the
+        // editor state. The saved edit is then found by the folder the save wrote.
         var wasEditing = _editingFolder;
         if (!SaveCurrentReservation(when.Value, createNew: false, out var title, out var chatRoom)) return;
 
         // 저장된 예약을 목록에서 찾아 선택하고 편집 영역에 다시 표시한다.
         var savedItem = wasEditing is not null
-            ? Schedules.FirstOrDefault(item => item.Folder == wasEditing)
+            ? Schedules.FirstOrDefault(item => item.Folder == _editingFolder)
             : Schedules.LastOrDefault(item => item.When == when.Value && item.Title == title && item.ChatRoom == chatRoom);
         if (savedItem is not null)
         {
@@ -1547,12 +1551,17 @@ public partial class MainWindow
         _chatRoom = chatRoom;
         SaveSettings();
         var sequenceGroup = SequenceGroupBox.Text.Trim();
+        // A failed save puts the whole list back, so follower times shifted with a moved leader
+        // are rolled back too and memory matches the file again.
+        var schedulesBeforeSave = _allSchedules.ToList();
         try
         {
-            // An edit writes back into its own folder. A new reservation gets a new job folder.
-            var folder = !createNew && _editingFolder is not null ? _editingFolder : CreateJobFolder(title, when);
+            // An edit writes back into its own folder. A new reservation gets a new job folder, and
+            // so does an edit that changes the title, because the list reads the title back from
+            // the folder name.
+            var folder = !createNew && _editingFolder is not null && DisplayTitle(_editingFolder) == SafeName(title) ? _editingFolder : CreateJobFolder(title, when);
             var editIndex = !createNew && _editingFolder is not null
-                ? _allSchedules.FindIndex(item => item.Folder.Equals(folder, StringComparison.OrdinalIgnoreCase) && !item.IsHistory)
+                ? _allSchedules.FindIndex(item => item.Folder.Equals(_editingFolder, StringComparison.OrdinalIgnoreCase) && !item.IsHistory)
                 : -1;
             var originalActive = editIndex >= 0 ? _allSchedules[editIndex] : null;
             if (originalActive is not null && !string.IsNullOrWhiteSpace(sequenceGroup))
@@ -1594,6 +1603,9 @@ public partial class MainWindow
                 // The pending leader is cleared only after a successful write, so a failed save
                 // can be retried with the same leader.
                 _pendingSequenceLeaderFolder = null;
+                // The editor goes on with the folder just written, which an edit of the title
+                // changed.
+                if (editIndex >= 0) _editingFolder = folder;
             }
             catch
             {
@@ -1608,6 +1620,8 @@ public partial class MainWindow
         }
         catch (Exception error)
         {
+            _allSchedules.Clear();
+            _allSchedules.AddRange(schedulesBeforeSave);
             NoticeDialog.Show("예약을 저장하지 못했습니다.\n" + error.Message, "저장 실패");
             return false;
         }
@@ -1684,7 +1698,9 @@ public partial class MainWindow
                 System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var scheduledAt) ||
                 !signatures.Contains(ScheduleSignature(scheduledAt, fields[3], fields[4]));
         });
-        WriteText(SendHistoryFile, string.Join(Environment.NewLine, retained));
+        // The helper appends its results after the kept lines, so each of them ends with a line
+        // break.
+        WriteText(SendHistoryFile, string.Concat(retained.Select(line => line + Environment.NewLine)));
     }
 
     private void OpenJobs_Click(object sender, RoutedEventArgs e)
@@ -1856,11 +1872,13 @@ public partial class MainWindow
     private bool IsAgentRunning()
     {
         // 확인한 Process는 모두 Dispose하여 핸들 누수를 막는다.
-        return Process.GetProcessesByName("bratetor-helper").Any(process =>
+        // Count visits every process, where Any would stop at the first match and leave the rest
+        // undisposed.
+        return Process.GetProcessesByName("bratetor-helper").Count(process =>
         {
             try { return string.Equals(Path.GetFullPath(process.MainModule?.FileName ?? ""), AgentPath, StringComparison.OrdinalIgnoreCase); }
             catch { return false; }
             finally { process.Dispose(); }
-        });
+        }) > 0;
     }
 }

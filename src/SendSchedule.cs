@@ -348,8 +348,9 @@ public partial class PasswordResetRequestWindow : Window
 
     private void EmailBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        // Enter in the email box acts like the submit button.
-        if (e.Key == System.Windows.Input.Key.Enter)
+        // Enter in the email box acts like the submit button, so it too does nothing while the
+        // button is disabled for a running request.
+        if (e.Key == System.Windows.Input.Key.Enter && SubmitButton.IsEnabled)
             Submit_Click(sender, new RoutedEventArgs());
     }
 
@@ -371,7 +372,8 @@ public partial class PasswordResetRequestWindow : Window
             var address = new System.Net.Mail.MailAddress(value);
             return address.Address.Equals(value, StringComparison.OrdinalIgnoreCase);
         }
-        catch (FormatException)
+        // An empty address throws ArgumentException rather than FormatException.
+        catch (Exception error) when (error is FormatException or ArgumentException)
         {
             return false;
         }
@@ -433,8 +435,9 @@ public partial class PasswordResetConfirmWindow : Window
 
     private void ConfirmPasswordBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        // Enter in the confirm box submits. Enter in the first box does not.
-        if (e.Key == System.Windows.Input.Key.Enter)
+        // Enter in the confirm box submits, unless a request already runs. Enter in the first box
+        // does not.
+        if (e.Key == System.Windows.Input.Key.Enter && SubmitButton.IsEnabled)
             Submit_Click(sender, new RoutedEventArgs());
     }
 

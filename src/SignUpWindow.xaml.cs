@@ -72,7 +72,8 @@ public partial class SignUpWindow : Window
 
     private void ConfirmPasswordBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        if (e.Key == System.Windows.Input.Key.Enter)
+        // Like the disabled button, Enter sends nothing while a request runs.
+        if (e.Key == System.Windows.Input.Key.Enter && SubmitButton.IsEnabled)
             Submit_Click(sender, new RoutedEventArgs());
     }
 

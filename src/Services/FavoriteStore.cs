@@ -120,6 +120,8 @@ public static class FavoriteStore
             if (File.Exists(target)) File.Delete(target);
             File.Move(item.Path, target);
         }
+        // A change of letter case alone is still moved, so the file takes the new spelling.
+        else if (!string.Equals(item.Path, target, StringComparison.Ordinal)) File.Move(item.Path, target);
         // The renamed image becomes the only image file for the new title.
         if (item.Kind == FavoriteKind.Image) RemoveOtherImageFiles(name, extension);
         return new(item.Kind, name, target);

@@ -42,7 +42,7 @@ public sealed record RecentManualProductGroup(
         ? $"옵션 {Options.Count}개"
         : "단일 상품";
 
-    public string RepresentativeOptionLabel => Representative.OptionLabel?.Trim() ?? "대표 옵션";
+    public string RepresentativeOptionLabel => string.IsNullOrWhiteSpace(Representative.OptionLabel) ? "대표 옵션" : Representative.OptionLabel.Trim();
 
     /// <summary>
     /// Blank labels fall back to the option name; duplicates differing only in case collapse to one
@@ -85,7 +85,9 @@ public sealed record RecentManualProductGroup(
             $"({label})",
             $"[{label}]",
             label,
-        }.FirstOrDefault(candidate => product.Name.EndsWith(candidate, System.StringComparison.CurrentCultureIgnoreCase));
+        }.FirstOrDefault(candidate => product.Name.EndsWith(candidate, System.StringComparison.CurrentCultureIgnoreCase)
+            // The bare label counts only after a separator, so a word that merely ends in it stays.
+            && (candidate != label || product.Name.Length > label.Length && product.Name[^(label.Length + 1)] is ' ' or '-' or '_' or '/'));
         if (suffix is null)
         {
             return product.Name;
