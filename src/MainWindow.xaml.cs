@@ -446,7 +446,7 @@ public partial class MainWindow
         _allSchedules.Clear();
         var history = ReadSendHistory();
         var pendingCount = 0;
-        var repeatCountBySource = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var sequenceOrderByGroup = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
         if (File.Exists(ScheduleFile))
         {
@@ -466,15 +466,15 @@ public partial class MainWindow
                 var hasChatRoom = fields.Length >= 3 && !string.IsNullOrWhiteSpace(fields[2]);
                 // A line without a room list falls back to the room value "1".
                 var chatRoom = hasChatRoom ? fields[2] : "1";
-                var sourceId = fields.Length >= 4 ? fields[3] : "";
-                var repeatCount = fields.Length >= 5 && int.TryParse(fields[4], out var savedRepeat) ? savedRepeat : 0;
+                var sequenceGroup = fields.Length >= 4 ? fields[3] : "";
+                var sequenceOrder = fields.Length >= 5 && int.TryParse(fields[4], out var savedOrder) ? savedOrder : 0;
                 // Grouped lines that have no saved order are numbered in file order within their
                 // group. For example, three such lines of one group get 1, 2 and 3.
-                if (!string.IsNullOrWhiteSpace(sourceId) && repeatCount <= 0)
+                if (!string.IsNullOrWhiteSpace(sequenceGroup) && sequenceOrder <= 0)
                 {
-                    repeatCountBySource.TryGetValue(sourceId, out repeatCount);
-                    repeatCount++;
-                    repeatCountBySource[sourceId] = repeatCount;
+                    sequenceOrderByGroup.TryGetValue(sequenceGroup, out sequenceOrder);
+                    sequenceOrder++;
+                    sequenceOrderByGroup[sequenceGroup] = sequenceOrder;
                 }
                 var contentCount = ContentElementStore.Count(ContentElementStore.Read(folder));
                 // One signature is made per room. The status counts how many of those rooms
@@ -492,13 +492,13 @@ public partial class MainWindow
                     : results.Count < signatures.Count ? $"일부 완료 ({results.Count}/{signatures.Count})"
                     : results.All(result => result.Result == "발송됨") ? results[^1].DisplayStatus
                     : results.First(result => result.Result != "발송됨").DisplayStatus;
-                if (!string.IsNullOrWhiteSpace(sourceId)) status += " · 연속 발송";
+                if (!string.IsNullOrWhiteSpace(sequenceGroup)) status += " · 연속 발송";
                 var detail = hasResult
                     ? string.Join("\n", results.Select(result => result.ChatRoom + ": " + result.Detail))
                     : null;
                 _allSchedules.Add(new ScheduleItem(scheduledAt, folder, DisplayTitle(folder),
-                    chatRoom, sourceId, "없음", contentCount.images, contentCount.texts.ToString(System.Globalization.CultureInfo.InvariantCulture), status, roomResultsMatch,
-                    roomResultsMatch ? results[^1].ResultAt : null, repeatCount, detail));
+                    chatRoom, sequenceGroup, "없음", contentCount.images, contentCount.texts.ToString(System.Globalization.CultureInfo.InvariantCulture), status, roomResultsMatch,
+                    roomResultsMatch ? results[^1].ResultAt : null, sequenceOrder, detail));
                 // A line counts as pending until every one of its rooms has a result.
                 if (!roomResultsMatch) pendingCount++;
             }
