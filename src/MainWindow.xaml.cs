@@ -1582,18 +1582,18 @@ public partial class MainWindow
             var saved = new ScheduleItem(when, folder, title, chatRoom, sequenceGroup, "없음", ContentElementStore.Count(elements).images,
                 ContentElementStore.Count(elements).texts.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 "예약됨", false, null, sequenceOrder, null);
-            var insertIndex = -1;
+            var leaderIndex = -1;
             ScheduleItem? oldLeader = null;
             if (_pendingSequenceLeaderFolder is not null && !string.IsNullOrWhiteSpace(sequenceGroup))
             {
-                insertIndex = _allSchedules.FindIndex(item => !item.IsHistory && item.Folder.Equals(_pendingSequenceLeaderFolder, StringComparison.OrdinalIgnoreCase));
+                leaderIndex = _allSchedules.FindIndex(item => !item.IsHistory && item.Folder.Equals(_pendingSequenceLeaderFolder, StringComparison.OrdinalIgnoreCase));
                 // This exception reaches the outer catch and is shown as a save failure. The list
                 // has not been changed at that point.
-                if (insertIndex < 0) throw new InvalidOperationException("연속 예약의 원본 예약을 찾을 수 없습니다. 목록을 새로고침한 뒤 다시 시도하세요.");
-                oldLeader = _allSchedules[insertIndex];
+                if (leaderIndex < 0) throw new InvalidOperationException("연속 예약의 원본 예약을 찾을 수 없습니다. 목록을 새로고침한 뒤 다시 시도하세요.");
+                oldLeader = _allSchedules[leaderIndex];
                 // The former single reservation is rewritten as the group leader with order 1 and
                 // no result.
-                _allSchedules[insertIndex] = new ScheduleItem(oldLeader.When, oldLeader.Folder, oldLeader.Title, oldLeader.ChatRoom, sequenceGroup, oldLeader.CoverState, oldLeader.ImageCount, oldLeader.DescriptionState, oldLeader.Status, false, null, 1, null);
+                _allSchedules[leaderIndex] = new ScheduleItem(oldLeader.When, oldLeader.Folder, oldLeader.Title, oldLeader.ChatRoom, sequenceGroup, oldLeader.CoverState, oldLeader.ImageCount, oldLeader.DescriptionState, oldLeader.Status, false, null, 1, null);
             }
             try
             {
@@ -1613,7 +1613,7 @@ public partial class MainWindow
                 // memory matches the file again.
                 if (editIndex >= 0 && originalActive is not null) _allSchedules[editIndex] = originalActive;
                 else _allSchedules.Remove(saved);
-                if (insertIndex >= 0 && oldLeader is not null) _allSchedules[insertIndex] = oldLeader;
+                if (leaderIndex >= 0 && oldLeader is not null) _allSchedules[leaderIndex] = oldLeader;
                 throw;
             }
             return true;
