@@ -1134,7 +1134,7 @@ public partial class MainWindow
         {
             Owner = this,
             SaveRequested = destination => SaveReservationFromDetail(item, destination),
-            TestSendRequested = SendDetailInTenSeconds,
+            TestSendRequested = SendDetailInFiveSeconds,
             DuplicateRequested = DuplicateDetailToEditor
         };
         // The press is marked handled before the dialog opens, so the grid does not also process
@@ -1210,7 +1210,7 @@ public partial class MainWindow
         return true;
     }
 
-    private bool SendDetailInTenSeconds(ScheduleDetailWindow detail)
+    private bool SendDetailInFiveSeconds(ScheduleDetailWindow detail)
     {
         if (!RequirePermission(automaticSending: true)) return false;
 
