@@ -338,8 +338,7 @@ public partial class MainWindow
 
     private void SaveSettings()
     {
-        var file = SettingsFile;
-        WriteText(file,
+        WriteText(SettingsFile,
             $"ChatRoom={_chatRoom}\n" +
             $"EnableSend={(_enableSend ? "1" : "0")}\n" +
             $"SkipAutoSendOffWarningDate={_skipAutoSendOffWarningDate:yyyy-MM-dd}\n");
