@@ -114,14 +114,10 @@ public static class FavoriteStore
         var folder = FolderFor(item.Kind);
         var extension = Path.GetExtension(item.Path);
         var target = Path.Combine(folder, name + extension);
-        if (!SamePath(item.Path, target))
-        {
-            // Renaming onto an existing title overwrites that favorite's file.
-            if (File.Exists(target)) File.Delete(target);
-            File.Move(item.Path, target);
-        }
+        // Renaming onto an existing title overwrites that favorite's file.
+        if (!SamePath(item.Path, target) && File.Exists(target)) File.Delete(target);
         // A change of letter case alone is still moved, so the file takes the new spelling.
-        else if (!string.Equals(item.Path, target, StringComparison.Ordinal)) File.Move(item.Path, target);
+        if (!string.Equals(item.Path, target, StringComparison.Ordinal)) File.Move(item.Path, target);
         // The renamed image becomes the only image file for the new title.
         if (item.Kind == FavoriteKind.Image) RemoveOtherImageFiles(name, extension);
         return new(item.Kind, name, target);
